@@ -106,12 +106,14 @@ namespace Redux.Stubs
                 if (!files.ContainsKey(piece))
                 {
                     var ops = new List<Op>();
+                    var literal = new MemoryStream();
                     for (int at = 0; at < data.Length; at += Block)
                     {
                         int n = Math.Min(Block, data.Length - at);
                         KeyValuePair<int, long> hit;
                         if (blocks.TryGetValue(Convert.ToBase64String(data, at, n), out hit))
                         {
+                            Literal(ops, literal);
                             int src;
                             if (!sourceIndex.TryGetValue(hit.Key, out src))
                             {
@@ -123,15 +125,9 @@ namespace Redux.Stubs
                             if (last != null && last.Source == src && last.Offset + last.Length == hit.Value) last.Length += n;
                             else ops.Add(new CopyOp { Source = src, Offset = hit.Value, Length = n });
                         }
-                        else
-                        {
-                            var last = ops.LastOrDefault() as DataOp;
-                            byte[] bytes = new byte[n];
-                            Buffer.BlockCopy(data, at, bytes, 0, n);
-                            if (last != null) last.Data = last.Data.Concat(bytes).ToArray();
-                            else ops.Add(new DataOp { Data = bytes });
-                        }
+                        else literal.Write(data, at, n);
                     }
+                    Literal(ops, literal);
                     files[piece] = WritePiece(ops);
                 }
                 man.Targets.Add(new TargetFile { Path = rel, Size = data.Length, Sha256 = sha, Piece = piece, PieceSize = files[piece].Length });
@@ -152,6 +148,14 @@ namespace Redux.Stubs
             }
             files["manifest.json.sig"] = Sign(files["manifest.json"], keyXml);
             return files;
+        }
+
+        /// <summary>Ends a run of bytes found in no game file as one op.</summary>
+        static void Literal(List<Op> ops, MemoryStream literal)
+        {
+            if (literal.Length == 0) return;
+            ops.Add(new DataOp { Data = literal.ToArray() });
+            literal.SetLength(0);
         }
 
         /// <summary>The layout PieceFormat.Read reads.</summary>
