@@ -68,9 +68,9 @@ namespace Redux.Launcher
         public static string CheckFolders(string vanilla, string redux)
         {
             // A trailing backslash is appended so that "C:\Game" does not count as containing
-            // "C:\Game2".
-            string v = Path.GetFullPath(vanilla).TrimEnd('\\') + "\\";
-            string r = Path.GetFullPath(redux).TrimEnd('\\') + "\\";
+            // "C:\Game2". Separators are made backslashes first, as Mono gives full paths with '/'.
+            string v = Path.GetFullPath(vanilla).Replace('/', '\\').TrimEnd('\\') + "\\";
+            string r = Path.GetFullPath(redux).Replace('/', '\\').TrimEnd('\\') + "\\";
             if (r.StartsWith(v, StringComparison.OrdinalIgnoreCase)
                 || v.StartsWith(r, StringComparison.OrdinalIgnoreCase))
                 return "The Redux folder must be separate from the Steam game folder (not inside it, and not containing it).";

@@ -53,16 +53,17 @@ namespace Redux.Launcher.Tests
         }
 
         public static UpdateServer Serve(string sample, string version, StringWriter log = null, string key = null,
-                                         string launcher = null, string launcherVersion = null, string edition = "edition")
+                                         string launcher = null, string launcherVersion = null, string edition = "edition", bool notes = true)
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
-            var notes = ReleaseNotes.FromJson(File.ReadAllBytes(Path.Combine(Here, "sample", "notes.json")));
             return new UpdateServer(port, UpdateServer.BuildRelease(Path.Combine(sample, "game"), Path.Combine(sample, edition),
-                version, key ?? DevKey, notes, launcher, launcherVersion), log ?? new StringWriter());
+                version, key ?? DevKey, notes ? Notes() : null, launcher, launcherVersion), log ?? new StringWriter());
         }
+
+        public static List<ReleaseNote> Notes() { return ReleaseNotes.FromJson(File.ReadAllBytes(Path.Combine(Here, "sample", "notes.json"))); }
 
         /// <summary>Runs a launcher exe headless under mono with HOME at <paramref name="home"/>; the exit code and the log.</summary>
         public static Tuple<int, string> Run(string exe, string home, params string[] args)
