@@ -75,9 +75,9 @@ public sealed class MainForm : Form, IMessageFilter {
         // Returning true swallows the wheel message, so the focused control never also scrolls;
         // returning false lets it go on as usual.
         if (m.Msg != 0x20A || !Visible) return false;             // WM_MOUSEWHEEL
-        // The cursor position comes in LParam as two signed 16-bit screen coordinates; the short
-        // casts keep negative values on monitors left of or above the primary one.
-        Point at = m_notes.PointToClient(new Point((short)((long)m.LParam & 0xFFFF), (short)(((long)m.LParam >> 16) & 0xFFFF)));
+        // The cursor's screen position is read directly: Mono gives this message's LParam relative to
+        // the window under the cursor, not in screen coordinates as Windows does.
+        Point at = m_notes.PointToClient(Control.MousePosition);
         if (!m_notes.ClientRectangle.Contains(at)) return false;
         int delta = (short)(((long)m.WParam >> 16) & 0xFFFF);     // 120 per wheel notch
         // Each 120-unit notch scrolls 54 pixels; a wheel turned toward the user gives a negative

@@ -48,6 +48,11 @@ namespace Redux.Launcher.Tests
             Kit.Until(() => (int)Ui(f, () => Application.OpenForms.Count) == 2, "the folder picker");
             Ui(f, () => { Application.OpenForms.Cast<Form>().Single(o => o != f).DialogResult = DialogResult.Cancel; return null; });
             Kit.Until(() => (int)Ui(f, () => Application.OpenForms.Count) == 1, "the folder picker to close");
+            // The wheel over the notes scrolls them, whichever control has the focus.
+            var notes = (ChangelogView)Field(f, "m_notes");
+            Ui(f, () => Cursor.Position = notes.PointToScreen(new Point(100, 100)));
+            Assert.True((bool)Ui(f, () => { var wheel = System.Windows.Forms.Message.Create(f.Handle, 0x20A, (IntPtr)(-120 << 16), IntPtr.Zero); return f.PreFilterMessage(ref wheel); }));
+            Assert.Equal(54f, Ui(f, () => Kit.Get(notes, "m_target")));
             Ui(f, () => { f.Close(); return null; });
             Closed();
         }
