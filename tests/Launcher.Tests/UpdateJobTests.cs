@@ -24,6 +24,16 @@ namespace Redux.Launcher.Tests
             return log.ToString().Split('\n').Count(l => l.Contains(what));
         }
 
+        /// <summary>Installs the sample's 1.0.0; a copy of its edition, to change for the next release.</summary>
+        string InstallThenCopyEdition()
+        {
+            using (var server = Kit.Serve(m_sample, "1.0.0"))
+                Assert.Equal(0, Run(server.Url, "--no-launch").Item1);
+            string edition2 = Path.Combine(m_sample, "edition2");
+            Kit.CopyDir(Path.Combine(m_sample, "edition"), edition2);
+            return edition2;
+        }
+
         [Fact]
         public void FirstInstallBuildsTheEditionAndStartsTheGame()
         {
@@ -51,10 +61,7 @@ namespace Redux.Launcher.Tests
         [Fact]
         public void UpdateDownloadsOnlyWhatChangedThenIsUpToDate()
         {
-            using (var server = Kit.Serve(m_sample, "1.0.0"))
-                Assert.Equal(0, Run(server.Url, "--no-launch").Item1);
-            string edition2 = Path.Combine(m_sample, "edition2");
-            Kit.CopyDir(Path.Combine(m_sample, "edition"), edition2);
+            string edition2 = InstallThenCopyEdition();
             File.AppendAllText(Path.Combine(edition2, "readme.txt"), "Updated for 1.1.0.\n");
             File.Delete(Path.Combine(edition2, "Data", "redux.txt"));
             var log = new StringWriter();
@@ -105,10 +112,7 @@ namespace Redux.Launcher.Tests
         [Fact]
         public void ChangedGameFileAsksToVerifyIntegrity()
         {
-            using (var server = Kit.Serve(m_sample, "1.0.0"))
-                Assert.Equal(0, Run(server.Url, "--no-launch").Item1);
-            string edition2 = Path.Combine(m_sample, "edition2");
-            Kit.CopyDir(Path.Combine(m_sample, "edition"), edition2);
+            string edition2 = InstallThenCopyEdition();
             File.AppendAllText(Path.Combine(edition2, "Data", "ships.txt"), "Tug, 60, 5, 0\n");
             using (var server = Kit.Serve(m_sample, "1.1.0", edition: "edition2"))
             {
