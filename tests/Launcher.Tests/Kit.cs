@@ -115,8 +115,5 @@ namespace Redux.Launcher.Tests
         {
             return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
         }
-
-        /// <summary>Runs <paramref name="f"/> on the control's UI thread.</summary>
-        public static object Ui(Control c, Func<object> f) { return c.Invoke(f); }
     }
 }

@@ -22,7 +22,8 @@ namespace Redux.Launcher.Tests
             return Kit.Show(() => new MainForm(s, Settings.Load(), noLaunch), out m_ui);
         }
 
-        static object Ui(MainForm f, Func<object> a) { return Kit.Ui(f, a); }
+        /// <summary>Runs <paramref name="a"/> on the window's UI thread.</summary>
+        static object Ui(MainForm f, Func<object> a) { return f.Invoke(a); }
         static object Field(MainForm f, string name) { return Ui(f, () => Kit.Get(f, name)); }
         static void Await(MainForm f, string status) { Kit.Until(() => (string)Field(f, "m_status") == status, "\"" + status + "\""); }
         static string Message(MainForm f) { return (string)Field(f, "m_message"); }
