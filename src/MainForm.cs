@@ -112,12 +112,12 @@ public sealed class MainForm : Form, IMessageFilter {
         m_message = ""; m_messageError = false;
         // The session reports from its worker thread, so every update is marshalled with
         // BeginInvoke; progress is clamped to 0..1 so the bar fill never runs past its track or
-        // goes negative.
-        m_session.Status = (msg, p) => BeginInvoke(new Action(() => { m_status = msg; m_progress = (float)Math.Max(0, Math.Min(1, p)); Invalidate(Panel); }));
+        // goes negative. Once the window is closed BeginInvoke throws, and the report is dropped.
+        m_session.Status = (msg, p) => { try { BeginInvoke(new Action(() => { m_status = msg; m_progress = (float)Math.Max(0, Math.Min(1, p)); Invalidate(Panel); })); } catch (InvalidOperationException) { } };
         Invalidate(Panel);
-        // Any exception from Run becomes an error result, so Done always runs and the buttons are
-        // re-enabled rather than left busy.
-        new Thread(() => { SessionResult r; try { r = m_session.Run(); } catch (Exception e) { r = new SessionResult { IsError = true, Message = "Unexpected error: " + e.Message }; } BeginInvoke(new Action(() => Done(r))); }) { IsBackground = true }.Start();
+        // Any exception from Run becomes an error result, so Done always runs while the window is
+        // open and the buttons are re-enabled rather than left busy.
+        new Thread(() => { SessionResult r; try { r = m_session.Run(); } catch (Exception e) { r = new SessionResult { IsError = true, Message = "Unexpected error: " + e.Message }; } try { BeginInvoke(new Action(() => Done(r))); } catch (InvalidOperationException) { } }) { IsBackground = true }.Start();
     }
     void Done(SessionResult r) {
         // Returning before SetBusy(false) leaves the buttons disabled while the window closes.

@@ -52,8 +52,9 @@ namespace Redux.Launcher
             }
             catch (Exception)
             {
-                // Restores the original name so a failed write does not leave the launcher
-                // missing.
+                // Removes what was written and restores the original name, so a failed write
+                // leaves neither a truncated launcher nor none; the write's own error is rethrown.
+                File.Delete(exePath);
                 File.Move(old, exePath); // put the old one back
                 throw;
             }

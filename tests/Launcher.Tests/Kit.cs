@@ -68,9 +68,18 @@ namespace Redux.Launcher.Tests
         /// <summary>Runs a launcher exe headless under mono with HOME at <paramref name="home"/>; the exit code and the log.</summary>
         public static Tuple<int, string> Run(string exe, string home, params string[] args)
         {
+            return Run(0, exe, home, args);
+        }
+
+        /// <summary>As above; with <paramref name="fileKb"/> over 0 no file can grow past that many KiB, as on a full disk.</summary>
+        public static Tuple<int, string> Run(int fileKb, string exe, string home, params string[] args)
+        {
             string log = Path.Combine(home, "run.log");
             var all = new[] { exe, "--headless", "--log", log }.Concat(args);
-            var psi = new ProcessStartInfo("mono", string.Join(" ", all.Select(a => "\"" + a + "\""))) { UseShellExecute = false };
+            string quoted = string.Join(" ", all.Select(a => "\"" + a + "\""));
+            var psi = fileKb > 0
+                ? new ProcessStartInfo("bash", "-c \"trap '' XFSZ; ulimit -f " + fileKb + "; exec mono \\\"$@\\\"\" bash " + quoted) { UseShellExecute = false }
+                : new ProcessStartInfo("mono", quoted) { UseShellExecute = false };
             psi.EnvironmentVariables["HOME"] = home;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables.Remove("XDG_DATA_HOME");

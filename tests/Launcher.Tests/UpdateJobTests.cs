@@ -133,6 +133,10 @@ namespace Redux.Launcher.Tests
             string newer = Path.Combine(Kit.Here, "newer", "Redux.Launcher.exe");
             using (var server = Kit.Serve(m_sample, "1.0.0", launcher: newer, launcherVersion: "9.0.0"))
             {
+                // A disk that fills up while the new launcher is written leaves the old one in place.
+                Assert.NotEqual(0, Kit.Run(40, exe, m_home, "--no-launch", "--vanilla", Game, "--update-url", server.Url).Item1);
+                Assert.Equal(File.ReadAllBytes(Kit.Exe), File.ReadAllBytes(exe));
+                Assert.False(File.Exists(exe + ".old"));
                 Assert.Equal(0, Kit.Run(exe, m_home, "--no-launch", "--vanilla", Game, "--update-url", server.Url).Item1);
                 Assert.Equal(File.ReadAllBytes(newer), File.ReadAllBytes(exe));
                 // The restarted launcher, started with "--install", finishes the job and removes the .old.
