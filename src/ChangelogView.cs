@@ -17,7 +17,7 @@ namespace Redux.Launcher
         private const int BarW = 6;
         private const int ReleaseGap = 16;
         private const int ItemGap = 5;
-        private const int WheelStep = 54;
+        public const int WheelStep = 54;
         private const int StepMargin = 8;   // auto-step stops this far above a heading
 
         private readonly Font m_titleFont = Theme.Serif(19f);
@@ -132,7 +132,7 @@ namespace Redux.Launcher
             // Leave a viewport's worth of room after the last heading so the last release can
             // scroll up to the top instead of being held back by the content height.
             m_contentH = Math.Max(y + 10f, m_headingY.Count > 1
-                ? m_headingY[m_headingY.Count - 1] - 8f + ContentRect.Height : 0f);
+                ? m_headingY[m_headingY.Count - 1] - StepMargin + ContentRect.Height : 0f);
             // Keeps the current position across a relayout but clamps it when the new content is
             // shorter.
             m_scroll = m_target = Math.Min(m_target, MaxScroll);
@@ -143,7 +143,7 @@ namespace Redux.Launcher
         {
             // Stops 8 pixels above the heading, matching the divider drawn at sy - 9 so it stays
             // just in view.
-            return i == 0 ? 0f : m_headingY[i] - 8f;
+            return i == 0 ? 0f : m_headingY[i] - StepMargin;
         }
 
         /// The release shown at the top of the view: the last whose group top is at or above the viewport.
@@ -402,7 +402,7 @@ namespace Redux.Launcher
                         ReleaseNote note = m_notes[line.Release];
                         // The first release gets no divider, since nothing sits above it.
                         if (line.Release > 0)
-                            g.DrawLine(barPen, x, sy - 8f - 1f, Width - PadX - BarW - BarW, sy - 8f - 1f);
+                            g.DrawLine(barPen, x, sy - StepMargin - 1f, Width - PadX - BarW - BarW, sy - StepMargin - 1f);
                         RectangleF headRect = new RectangleF(x, sy, textW + 14f, line.H);
                         g.DrawString(note.Version, m_versionFont, title, headRect, center);
                         float vw = g.MeasureString(note.Version, m_versionFont).Width;

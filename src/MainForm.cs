@@ -82,7 +82,7 @@ public sealed class MainForm : Form, IMessageFilter {
         int delta = (short)(((long)m.WParam >> 16) & 0xFFFF);     // 120 per wheel notch
         // Each 120-unit notch scrolls 54 pixels; a wheel turned toward the user gives a negative
         // delta and so scrolls the notes down. A precision touchpad sending 40 scrolls 18 pixels.
-        m_notes.ScrollBy(-delta / 120f * 54);
+        m_notes.ScrollBy(-delta / 120f * ChangelogView.WheelStep);
         return true;
     }
     // A drop shadow for the borderless window, and a minimize box so the taskbar can minimize it.
