@@ -93,7 +93,7 @@ namespace Redux.Launcher
                 res.Error = "Access denied: " + e.Message
                           + " Choose a Redux folder you can write to.";
             }
-            catch (SignatureException) { res.Error = "The update is not signed by the Redux team; it was rejected."; }
+            catch (SignatureException) { res.Error = SignatureException.Text; }
             catch (System.Net.WebException e) { res.Error = "Download failed: " + e.Message; }
             catch (SerializationException e)
             {

@@ -248,7 +248,7 @@ namespace Redux.Launcher
             {
                 // A signature failure is handled like being offline: the installed Redux may still
                 // be played, but nothing from the server is used.
-                return Offline(r, "The update is not signed by the Redux team; it was rejected.");
+                return Offline(r, SignatureException.Text);
             }
             catch (Exception e)
             {
