@@ -64,7 +64,7 @@ namespace Redux.Launcher
                         chunks.Add(new Chunk
                         {
                             Name = p.Key, Target = data, Offset = offset,
-                            Count = (int)Math.Min((long)ChunkSize, p.Value - offset),
+                            Count = (int)Math.Min(ChunkSize, p.Value - offset),
                         });
             }
             // At least 1, so a call with no pieces, or only empty ones, still reports a total that

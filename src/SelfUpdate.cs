@@ -230,7 +230,6 @@ namespace Redux.Launcher
             string keyXml = PublicKeyXml ?? PublicKey();
 
             Manifest manifest;
-            InstallResult result;
             try
             {
                 Status("Checking for updates...", 0);
@@ -303,7 +302,7 @@ namespace Redux.Launcher
 
             // The manifest already fetched and verified is passed in so the Installer does not
             // fetch it again.
-            result = new Installer(Vanilla, Redux, source, keyXml, Status) { Fetched = manifest }.Run();
+            InstallResult result = new Installer(Vanilla, Redux, source, keyXml, Status) { Fetched = manifest }.Run();
             r.CanPlay = Installer.IsInstalled(Redux);
             if (!result.Ok)
             {
